@@ -90,7 +90,7 @@ public class AddGamePanel : MonoBehaviour
     private void RefreshList()
     {
         ClearList();
-        GameListData localData = ConfigManager.Instance.GetGamesData();
+        GamesData localData = ConfigManager.Instance.GetGamesData();
         HashSet<string> localGameIds = new HashSet<string>();
         // Games are matched by id only; any local entry with the same id hides the server entry.
         foreach (var lg in localData.games) localGameIds.Add(lg.id);

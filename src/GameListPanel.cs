@@ -56,6 +56,7 @@ public class GameListPanel : MonoBehaviour
         {
             GameObject item = Instantiate(gameItemPrefab, content);
             item.GetComponent<GameListItem>().Initialize(game);
+            item.GetComponent<GameListItem>().UpdateStatus();
             gameItems.Add(item);
         }
     }

@@ -11,9 +11,11 @@ public class GamesData
     public const string DefaultRebelApiUrl = "https://editor.example/dev-api/rebel/isRebel";
     public const string DefaultReportApiUrl = "https://editor.example/dev-api/rebel/updateMonitor";
     public const string DefaultVersionApiUrl = "https://editor.example/dev-api/rebel/getVrVersion";
+    public const string DefaultIpApiUrl = "https://editor.example/dev-api/rebel/ipLocation";
     public string rebelApiUrl = DefaultRebelApiUrl;
     public string reportApiUrl = DefaultReportApiUrl;
     public string versionApiUrl = DefaultVersionApiUrl;
+    public string ipApiUrl = DefaultIpApiUrl;
     public List<GameInfo> games = new List<GameInfo>();
     public string installRoot = "";
 }

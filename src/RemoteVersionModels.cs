@@ -9,6 +9,7 @@ public class UpdateEligibilityRequest
     public string deviceId;
     public string regionName;
     public string clientIp;
+    public string dlcCode;
 }
 
 /// <summary>

@@ -22,6 +22,14 @@ public static class UpdatePermission
     /// </summary>
     public static void Check(string deviceId, string regionName, string clientIp, Action<EligibilityState, string, string> onComplete)
     {
+        Check(deviceId, regionName, clientIp, null, onComplete);
+    }
+
+    /// <summary>
+    /// 单 DLC 工具用：请求体额外携带 dlcCode
+    /// </summary>
+    public static void Check(string deviceId, string regionName, string clientIp, string dlcCode, Action<EligibilityState, string, string> onComplete)
+    {
         if (NetworkManager.Instance == null)
         {
             Debug.LogError("[UpdatePermission] NetworkManager 未初始化");
@@ -36,7 +44,8 @@ public static class UpdatePermission
         {
             deviceId = deviceId ?? "",
             regionName = regionName ?? "",
-            clientIp = clientIp ?? ""
+            clientIp = clientIp ?? "",
+            dlcCode = dlcCode ?? ""
         };
         string body = JsonUtility.ToJson(req);
         Debug.Log($"[UpdatePermission] POST {url}\n  body: {body}");

@@ -81,6 +81,16 @@ public static class UpdateReport
     }
 
     /// <summary>
+    /// 单 DLC 工具用：softwareName 上报为传入的程序名
+    /// </summary>
+    public static Session Begin(string softwareName, string versionBefore, string versionAfter, int updateType, string region)
+    {
+        Session session = Begin(versionBefore, versionAfter, updateType, region);
+        session.softwareName = softwareName;
+        return session;
+    }
+
+    /// <summary>
     /// Clears Current only if it still points at this session, so finishing an older session cannot
     /// drop a newer one.
     /// </summary>
@@ -151,6 +161,7 @@ public static class UpdateReport
         public string versionAfter;
         public int updateType;
         public string region;
+        public string softwareName = SoftwareName;
 
         /// <summary>
         /// Starts as failed, so a session finished without MarkSuccess reports failure.
@@ -264,7 +275,7 @@ public static class UpdateReport
                 // ---- 机器唯一 ID ----
                 deviceId = DeviceIdentifier.DeviceId,
                 // ---- 软件名 ----
-                softwareName = SoftwareName,
+                softwareName = this.softwareName,
                 // ---- 版本号 ----
                 versionBefore = FormatVersion(versionBefore),
                 versionAfter = FormatVersion(versionAfter),
