@@ -332,6 +332,8 @@ namespace SingleDLCUpdateTool
             finished = true;
             exitCode = code;
             running = false;
+            if (statusText != null)
+                statusText.text = status;
 
             if (code == 0)
             {
