@@ -84,6 +84,7 @@ public sealed class World : IDisposable
         string json = VersionJson(version, files, desc);
         File.WriteAllText(Path.Combine(dir, "version.json"), json);
         if (!zip) return;
+        File.Delete(Path.Combine(dir, id + "_full.zip"));
         using (ZipArchive archive = ZipFile.Open(Path.Combine(dir, id + "_full.zip"), ZipArchiveMode.Create))
         {
             foreach (var f in files.Append(new KeyValuePair<string, string>("version.json", json)))
@@ -158,6 +159,9 @@ public sealed class World : IDisposable
         foreach (Transform t in parent.transform) if (t.gameObject.name == name) return t.gameObject;
         return null;
     }
+
+    /// <summary>The launcher's panel is up and offers the update.</summary>
+    public static bool PanelShown() => GameObject.Find("LauncherPanel") != null && Text("VersionText").StartsWith(": ") && Label("UpdateButton") == "立即更新";
 
     public static bool HasLog(string part) { lock (Host.Logs) return Host.Logs.Any(l => l.Contains(part)); }
 
