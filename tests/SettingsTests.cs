@@ -28,7 +28,7 @@ public class SettingsTests
             Assert.Equal("http://127.0.0.1:1/cdn", GameObject.Find("ServerUrlInput").GetComponent<InputField>().text);
 
             Host.Click("返回");
-            Assert.True(World.Run(() => Object.FindObjectOfType<GameListPanel>() != null, 2));
+            Assert.True(World.SceneUp<GameListPanel>());
         }
     }
 }

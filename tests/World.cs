@@ -134,6 +134,14 @@ public sealed class World : IDisposable
 
     public static bool Run(Func<bool> condition, float seconds = 30) => Host.RunUntil(condition, seconds);
 
+    /// <summary>Waits for the scene that holds T, then runs its first frame so its Start has run.</summary>
+    public static bool SceneUp<T>() where T : UnityEngine.Object
+    {
+        bool up = Run(() => UnityEngine.Object.FindObjectOfType<T>() != null, 5);
+        Host.Frame();
+        return up;
+    }
+
     public static bool RunUntilQuit(float seconds = 30) => Host.RunUntil(() => Host.Quit, seconds);
 
     /// <summary>Waits for a launched .exe to write its marker.</summary>

@@ -271,7 +271,7 @@ namespace UnityEngine
                 case WaitForSeconds _: return time >= co.resumeAt;
                 case WaitForSecondsRealtime _: return clock.Elapsed.TotalSeconds >= co.resumeAt;
                 case Coroutine inner: return inner.done;
-                case AsyncOperation op: return op.isDone;
+                case AsyncOperation op: return op.isDone && frameCount > co.yieldedFrame;
                 default: return frameCount > co.yieldedFrame;
             }
         }
