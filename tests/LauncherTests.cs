@@ -51,7 +51,11 @@ public class LauncherTests
             Assert.Null(GameObject.Find("LaunchButton"));
 
             Assert.True(Host.Click("立即更新"));
-            Assert.True(World.Run(() => GameObject.Find("Panel") != null, 5));
+            GameObject popup = GameObject.Find("Panel");
+            Assert.Equal("0.0.0  →  1.2.0", World.Child(popup, "VersionText").GetComponent<Text>().text);
+            Assert.StartsWith("预计剩余: ", World.Child(popup, "EtaText").GetComponent<Text>().text);
+            Assert.True(World.Run(() => World.Child(popup, "DescText").GetComponent<Text>().text.StartsWith("更新内容: 第一行"), 5));
+            Assert.NotEqual("准备中...", World.Child(popup, "StatusText").GetComponent<Text>().text);
             Assert.True(World.RunUntilQuit());
             Assert.True(World.Started(world.GamePath));
             Assert.Equal("a 1.2.0", File.ReadAllText(Path.Combine(world.GamePath, "data/a.txt")));
