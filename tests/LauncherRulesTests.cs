@@ -71,9 +71,7 @@ public class LauncherRulesTests
             using (ZipArchive zip = ZipFile.Open(Path.Combine(world.ServerRoot, World.MainId, World.MainId + "_full.zip"), ZipArchiveMode.Update))
             using (var w = new StreamWriter(zip.CreateEntry("../evil.txt").Open())) w.Write("evil");
             world.Eligible("广东深圳");
-            world.Start("Launcher");
-            Assert.True(World.Run(World.PanelShown));
-            Host.Click("立即更新");
+            world.StartUpdate();
             Assert.True(World.Run(() => world.Reports.Length == 1));
             Assert.Contains("\"failStage\":\"安装\",\"errorReason\":\"全量包解压失败\"", world.Reports[0]);
             Assert.False(File.Exists(Path.Combine(world.Dir, "evil.txt")));
@@ -81,9 +79,7 @@ public class LauncherRulesTests
 
             World.Install(world.GamePath, "1.2.0", World.Game("1.2.0"));
             world.Publish(World.MainId, "1.2.1", new Dictionary<string, string>(World.Game("1.2.1")) { ["../evil.txt"] = "evil" }, zip: false);
-            world.Start("Launcher");
-            Assert.True(World.Run(World.PanelShown));
-            Host.Click("立即更新");
+            world.StartUpdate();
             Assert.True(World.Run(() => world.Reports.Length == 2));
             Assert.Contains("\"failStage\":\"下载\",\"errorReason\":\"文件路径超出游戏目录: ../evil.txt\"", world.Reports[1]);
             Assert.False(File.Exists(Path.Combine(world.Dir, "evil.txt")));
@@ -99,9 +95,7 @@ public class LauncherRulesTests
             world.Publish(World.MainId, "1.2.1", World.Game("1.2.1"), zip: false);
             File.Delete(Path.Combine(world.ServerRoot, World.MainId, "files", "data", "a.txt"));
             world.Eligible("广东深圳");
-            world.Start("Launcher");
-            Assert.True(World.Run(World.PanelShown));
-            Host.Click("立即更新");
+            world.StartUpdate();
             Assert.True(World.Run(() => world.Reports.Length == 1));
             Assert.True(World.HasLog("[重试 3/3] 下载失败: data/a.txt"));
             Assert.False(World.HasLog("[重试 4/3]"));

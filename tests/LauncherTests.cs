@@ -160,9 +160,7 @@ public class LauncherTests
         {
             world.Publish(World.MainId, "1.2.0", World.Game("1.2.0"), zip: false);
             world.Eligible("广东深圳");
-            world.Start("Launcher");
-            Assert.True(World.Run(World.PanelShown));
-            Host.Click("立即更新");
+            world.StartUpdate();
             Assert.True(World.Run(() => world.Reports.Length == 1));
             string report = world.Reports[0];
             Assert.Contains("\"updateStatus\":2", report);

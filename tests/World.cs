@@ -132,6 +132,14 @@ public sealed class World : IDisposable
 
     public void Start(string scene) => Scenes.Start(scene, LauncherDir);
 
+    /// <summary>Starts the launcher, waits for its panel and clicks "立即更新".</summary>
+    public void StartUpdate()
+    {
+        Start("Launcher");
+        Assert.True(Run(PanelShown));
+        Assert.True(Host.Click("立即更新"));
+    }
+
     public static bool Run(Func<bool> condition, float seconds = 30) => Host.RunUntil(condition, seconds);
 
     /// <summary>Waits for the scene that holds T, then runs its first frame so its Start has run.</summary>
