@@ -39,7 +39,6 @@ namespace UnityEngine
         public static string WorkingDirectory { get; private set; } = Environment.CurrentDirectory;
         public static bool Quit => quitRequested;
         public static readonly List<string> Logs = new List<string>();
-        public static string[] GuiLabels => guiLabels.ToArray();
 
         /// <summary>Clears the world: every object, coroutine, scene and log; the clock starts again.</summary>
         public static void Reset(string productName, string workingDirectory)

@@ -71,8 +71,6 @@ namespace UnityEngine
 
         public Transform transform { get; private set; }
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -160,11 +158,7 @@ namespace UnityEngine
         [NonSerialized] private Transform parentTransform;
         [NonSerialized] internal readonly List<Transform> children = new List<Transform>();
 
-        public Transform parent { get { return parentTransform; } set { SetParent(value); } }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) { return children[index]; }
-
-        public void SetParent(Transform newParent) { SetParent(newParent, true); }
+        public Transform parent => parentTransform;
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
