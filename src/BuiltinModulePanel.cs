@@ -399,7 +399,7 @@ public class BuiltinModulePanel : MonoBehaviour
         if (string.IsNullOrEmpty(server))
         {
             view.SetStatusText("无法连接服务器");
-            view.SetButtonInteractable(CanInteract(false));
+            view.SetButtonInteractable(CanInteract(true));
             view.SetButtonText("重试");
             return;
         }

@@ -189,6 +189,7 @@ public class LauncherTests
             Assert.Equal("重试", button.GetComponentInChildren<Text>().text);
 
             world.Publish("SimpleStunt", "1.0.1", new Dictionary<string, string> { ["m.txt"] = "stunt 1.0.1" });
+            Assert.True(button.interactable);
             button.onClick.Invoke();
             Assert.True(World.Run(() => button.GetComponentInChildren<Text>().text == "更新" && button.interactable));
             Assert.Equal("小版本更新(可选)", World.Child(row, "StatusText").GetComponent<Text>().text);
