@@ -15,7 +15,7 @@ public class LauncherTests
             world.InstallAll("1.2.0");
             world.Start("Launcher");
             Assert.True(World.RunUntilQuit());
-            Assert.Equal("已是最新,正在启动 蔚蓝穿越-VR飞行工坊...", World.Text("VersionText"));
+            Assert.Equal("已是最新,正在启动 " + World.MainId + "...", World.Text("VersionText"));
             Assert.True(World.Started(world.GamePath));
         }
     }

@@ -7,12 +7,12 @@ public static class ServerProgram
     public static int Main(string[] args)
     {
         int mainIndex = Array.IndexOf(args, "--main");
-        if (args.Length < 2 || !int.TryParse(args[1], out int port))
+        if (args.Length < 2 || !int.TryParse(args[1], out int port) || mainIndex < 0 || mainIndex + 1 >= args.Length)
         {
-            Console.Error.WriteLine("usage: Server ROOT PORT [--main NAME]");
+            Console.Error.WriteLine("usage: Server ROOT PORT --main NAME");
             return 2;
         }
-        string main = mainIndex >= 0 && mainIndex + 1 < args.Length ? args[mainIndex + 1] : "蔚蓝穿越-VR飞行工坊";
+        string main = args[mainIndex + 1];
         using (var server = new StubServer(args[0], port, main))
         {
             Console.WriteLine("listening on " + server.Url + " (root " + server.Root + ", main " + main + ")");
