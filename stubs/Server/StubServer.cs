@@ -143,10 +143,7 @@ public sealed class StubServer : IDisposable
             Send(context, 404, "not found");
             return;
         }
-        byte[] bytes = File.ReadAllBytes(file);
-        context.Response.ContentLength64 = bytes.Length;
-        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-        context.Response.Close();
+        Send(context, 200, File.ReadAllBytes(file));
     }
 
     private static void SendJson(HttpListenerContext context, object value)
@@ -157,7 +154,11 @@ public sealed class StubServer : IDisposable
 
     private static void Send(HttpListenerContext context, int status, string text)
     {
-        byte[] bytes = Encoding.UTF8.GetBytes(text);
+        Send(context, status, Encoding.UTF8.GetBytes(text));
+    }
+
+    private static void Send(HttpListenerContext context, int status, byte[] bytes)
+    {
         context.Response.StatusCode = status;
         context.Response.ContentLength64 = bytes.Length;
         context.Response.OutputStream.Write(bytes, 0, bytes.Length);

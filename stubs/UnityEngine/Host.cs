@@ -114,16 +114,18 @@ namespace UnityEngine
 
         internal static void Sleep(GameObject go)
         {
-            foreach (Component c in go.components.ToList())
-            {
-                if (c is Behaviour b && b.enabledCalled)
-                {
-                    b.enabledCalled = false;
-                    Send(b, "OnDisable");
-                }
-            }
+            foreach (Component c in go.components.ToList()) Disable(c);
             foreach (Coroutine co in coroutines.Where(co => co.owner.gameObject == go)) co.done = true;
             foreach (Transform child in go.transform.children.ToList()) Sleep(child.gameObject);
+        }
+
+        private static void Disable(Component c)
+        {
+            if (c is Behaviour b && b.enabledCalled)
+            {
+                b.enabledCalled = false;
+                Send(b, "OnDisable");
+            }
         }
 
         private static bool Live(Behaviour b)
@@ -219,11 +221,7 @@ namespace UnityEngine
             }
             else if (obj is Component c)
             {
-                if (c is Behaviour b && b.enabledCalled)
-                {
-                    b.enabledCalled = false;
-                    Send(b, "OnDisable");
-                }
+                Disable(c);
                 c.destroyed = true;
                 c.gameObject.components.Remove(c);
             }
