@@ -77,7 +77,14 @@ public class AddGamePanel : MonoBehaviour
             yield break;
         }
         // Unreadable or empty JSON, and a response without games, both end in the info row below.
-        ServerGameListResponse response = JsonUtility.FromJson<ServerGameListResponse>(json);
+        ServerGameListResponse response = null;
+        try
+        {
+            response = JsonUtility.FromJson<ServerGameListResponse>(json);
+        }
+        catch (ArgumentException)
+        {
+        }
         if (response?.games == null || response.games.Count == 0)
         {
             CreateInfoItem("服务器暂无可安装的游戏");

@@ -244,10 +244,10 @@ public class BuiltinModulePanel : MonoBehaviour
 
         pendingAutoChecks = items.Count;
         foreach (var item in items)
-            CheckItem(item);
+            CheckItem(item, true);
     }
 
-    private void CheckItem(BuiltinModuleItem item)
+    private void CheckItem(BuiltinModuleItem item, bool countsForRound = false)
     {
         int generation = checkGeneration;
         UpdateManager.Instance.CheckForUpdate(MakeGameInfo(item), (hasUpdate, server) =>
@@ -258,7 +258,9 @@ public class BuiltinModulePanel : MonoBehaviour
             item.hasUpdate = hasUpdate;
             item.serverVersion = server;
             RefreshItemUI(item);
-            OnItemChecked();
+            // Only the round's own checks count down; a retry or the recheck after a single update
+            // must not finish the round early.
+            if (countsForRound) OnItemChecked();
         });
     }
 
@@ -342,6 +344,10 @@ public class BuiltinModulePanel : MonoBehaviour
         {
             progressPopup.Show(item.name, item.localVersion, item.serverVersion, OnAutoUpdateFinished);
             ApplyProgramScope();
+        }
+        else
+        {
+            UpdateManager.Instance.NotifyNextComplete(OnAutoUpdateFinished);
         }
         UpdateManager.Instance.StartUpdate(MakeGameInfo(item), ShouldFullUpdate(item));
     }
@@ -452,6 +458,8 @@ public class BuiltinModulePanel : MonoBehaviour
 
         if (progressPopup != null)
             progressPopup.Show(item.name, item.localVersion, item.serverVersion, OnUpdateFinished);
+        else
+            UpdateManager.Instance.NotifyNextComplete(OnUpdateFinished);
         UpdateManager.Instance.StartUpdate(MakeGameInfo(item), ShouldFullUpdate(item));
     }
 
@@ -533,10 +541,9 @@ public class BuiltinModulePanel : MonoBehaviour
             string json = File.ReadAllText(versionFile);
             int idx = json.IndexOf("\"version\"");
             if (idx < 0) return "0.0.0";
-            // Skips the 9 characters of "version" with its quotes plus 3 more, so the value is
-            // read only when the key is written exactly as "version": " with a single space; other
-            // spacing shifts the start.
-            int start = idx + 12;
+            // The value starts after the first quote behind the key's colon, so "version":"1.0.0"
+            // and "version": "1.0.0" both read as 1.0.0.
+            int start = json.IndexOf('"', json.IndexOf(':', idx)) + 1;
             if (start >= json.Length) return "0.0.0";
             int end = json.IndexOf('"', start);
             if (end < 0) return "0.0.0";

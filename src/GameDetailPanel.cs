@@ -210,8 +210,8 @@ public class GameDetailPanel : MonoBehaviour
         launchButton.interactable = false;
         uninstallButton.interactable = false;
         
-        // Subscribed only for this one update and removed in OnUpdateComplete, so a later panel
-        // never gets a stale handler.
+        // Subscribed only for this one update and removed in OnUpdateComplete, or in OnDestroy when
+        // the panel is closed first, so a later panel never gets a stale handler.
         UpdateManager.Instance.OnProgressChanged += OnProgressChanged;
         UpdateManager.Instance.OnUpdateComplete += OnUpdateComplete;
         
@@ -228,23 +228,24 @@ public class GameDetailPanel : MonoBehaviour
     private void OnUpdateComplete(bool success, string message)
     {
         // Runs on failure too, so the panel unlocks either way; the recheck below re-enables the
-        // buttons.
+        // update and launch buttons.
         isUpdating = false;
         updateProgressPanel.SetActive(false);
         
         UpdateManager.Instance.OnProgressChanged -= OnProgressChanged;
         UpdateManager.Instance.OnUpdateComplete -= OnUpdateComplete;
         
+        // Uninstall follows what is on disk after a failure too; the recheck only sets update and launch.
+        bool installed = Directory.Exists(currentGame.path) && Directory.GetFileSystemEntries(currentGame.path).Length > 0;
+        uninstallButton.interactable = installed;
+        uninstallButton.GetComponentInChildren<Text>().text = installed ? "卸载" : "无内容";
+
         if (success)
         {
             // Reads currentGame, which is expected to have been updated by UpdateManager before it
             // reports success.
             versionText.text = "版本: " + currentGame.localVersion;
             lastUpdatedText.text = "更新时间: " + currentGame.lastUpdated;
-
-            bool installed = Directory.Exists(currentGame.path) && Directory.GetFileSystemEntries(currentGame.path).Length > 0;
-            uninstallButton.interactable = installed;
-            uninstallButton.GetComponentInChildren<Text>().text = installed ? "卸载" : "无内容";
 
             GameListPanel listPanel = FindObjectOfType<GameListPanel>();
             if (listPanel != null)
@@ -322,6 +323,13 @@ public class GameDetailPanel : MonoBehaviour
         UnityEngine.SceneManagement.SceneManager.LoadScene("Main");
     }
     
+    private void OnDestroy()
+    {
+        // 更新中返回时面板被销毁，不能再收到 UpdateManager 的事件
+        UpdateManager.Instance.OnProgressChanged -= OnProgressChanged;
+        UpdateManager.Instance.OnUpdateComplete -= OnUpdateComplete;
+    }
+
     private void OnBackClick()
     {
         GameListPanel listPanel = FindObjectOfType<GameListPanel>();

@@ -62,6 +62,7 @@ public static class RemoteVersionService
         // Cleared before the request starts so readers never see values from an earlier fetch
         // while this one is pending.
         LastFetchSucceeded = false;
+        LastVersion = null;
         LastUpdateContent = null;
         LastReleaseType = 0;
         // Fails synchronously through onError, before any network work, when no NetworkManager has

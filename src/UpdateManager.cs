@@ -133,6 +133,18 @@ public class UpdateManager : MonoBehaviour
         return ok;
     }
     
+    /// 只把下一次更新的结果交给onFinished；没有进度弹窗转交完成回调时使用。
+    public void NotifyNextComplete(Action<bool> onFinished)
+    {
+        Action<bool, string> handler = null;
+        handler = (success, message) =>
+        {
+            OnUpdateComplete -= handler;
+            onFinished(success);
+        };
+        OnUpdateComplete += handler;
+    }
+
     public void StartUpdate(GameInfo game, bool fullUpdate = false)
     {
         if (isUpdating)
@@ -354,8 +366,22 @@ public class UpdateManager : MonoBehaviour
         bool failed = false;
         string errorMsg = null;
 
-        using (var stream = File.OpenRead(zipPath))
-        using (var archive = new ZipArchive(stream, ZipArchiveMode.Read))
+        ZipArchive opened;
+        try
+        {
+            // 截断或损坏的全量包在打开时就会抛异常，按解压失败处理
+            opened = ZipFile.OpenRead(zipPath);
+        }
+        catch (Exception e)
+        {
+            UnityEngine.Debug.LogError("[FullUpdate] 解压失败: " + e.Message);
+            progress.currentFile = "解压失败";
+            OnProgressChanged?.Invoke(progress);
+            onError?.Invoke();
+            yield break;
+        }
+
+        using (var archive = opened)
         {
             // 版本文件必须是最后完成的提交点。只有全部业务文件成功解压后，
             // 才会用version.json表达该版本已经可用；中途失败时保持旧版本。
@@ -682,7 +708,8 @@ public class UpdateManager : MonoBehaviour
                                 UnityEngine.Debug.LogWarning("文件MD5不匹配: " + change.relativePath);
                                 UpdateReport.Current?.MarkCheckMismatch(change.relativePath);
                             }
-                            downloadSuccess = true;
+                            // MD5不匹配按下载失败处理：删掉文件重试，不会装上错误的文件
+                            downloadSuccess = md5 == change.serverMd5;
                         }
                         done = true;
                     }, fileProgress =>
@@ -809,7 +836,7 @@ public class UpdateManager : MonoBehaviour
         string content = File.ReadAllText(versionPath);
         try
         {
-            int versionStart = content.IndexOf("\"version\"") + 12;
+            int versionStart = content.IndexOf("\"", content.IndexOf(':', content.IndexOf("\"version\""))) + 1;
             int versionEnd = content.IndexOf("\"", versionStart);
             return content.Substring(versionStart, versionEnd - versionStart);
         }
@@ -827,7 +854,7 @@ public class UpdateManager : MonoBehaviour
             string content = File.ReadAllText(versionPath);
             try
             {
-                int versionStart = content.IndexOf("\"version\"") + 12;
+                int versionStart = content.IndexOf("\"", content.IndexOf(':', content.IndexOf("\"version\""))) + 1;
                 int versionEnd = content.IndexOf("\"", versionStart);
                 return content.Substring(versionStart, versionEnd - versionStart);
             }
@@ -875,7 +902,7 @@ public class UpdateManager : MonoBehaviour
             
             string key = filesSection.Substring(keyStart + 1, keyEnd - keyStart - 1);
             
-            int valueStart = filesSection.IndexOf("\"", keyEnd + 3);
+            int valueStart = filesSection.IndexOf("\"", keyEnd + 2);
             if (valueStart < 0) break;
             
             int valueEnd = filesSection.IndexOf("\"", valueStart + 1);
@@ -897,7 +924,7 @@ public class UpdateManager : MonoBehaviour
         try
         {
             // 找 "version" 的值
-            int versionStart = json.IndexOf("\"version\"") + 12;
+            int versionStart = json.IndexOf("\"", json.IndexOf(':', json.IndexOf("\"version\""))) + 1;
             int versionEnd = json.IndexOf("\"", versionStart);
             info.version = json.Substring(versionStart, versionEnd - versionStart);
         }

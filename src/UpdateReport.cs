@@ -42,7 +42,7 @@ public static class UpdateReport
 
     public const bool UseNumericVersionOnly = false;
 
-    public const bool TreatCheckMismatchAsFailure = false;
+    public const bool TreatCheckMismatchAsFailure = true;
 
     // reportTime 固定格式
     public const string ReportTimeFormat = "yyyy-MM-dd HH:mm:ss";

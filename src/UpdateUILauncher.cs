@@ -500,6 +500,10 @@ public class UpdateUILauncher : MonoBehaviour
             progressPopup.SetProgramScope(1 + GetPendingModuleCount(), 0);
             progressPopup.SetKeepVisibleOnComplete(true);
         }
+        else
+        {
+            UpdateManager.Instance.NotifyNextComplete(OnUpdateFinished);
+        }
 
         UpdateManager.Instance.StartUpdate(game, ShouldFullUpdate());
     }

@@ -127,7 +127,7 @@ public class VersionManager : MonoBehaviour
             string versionJson = File.ReadAllText(versionFile);
             try
             {
-                int start = versionJson.IndexOf("\"version\"") + 12;
+                int start = versionJson.IndexOf("\"", versionJson.IndexOf(':', versionJson.IndexOf("\"version\""))) + 1;
                 int end = versionJson.IndexOf("\"", start);
                 return versionJson.Substring(start, end - start);
             }
@@ -155,58 +155,60 @@ public class VersionManager : MonoBehaviour
 
     /// <summary>
     /// Server files missing locally become Add, differing hashes become Modify, and local files
-    /// absent on the server become Delete with a null hash.
+    /// absent on the server become Delete with a null hash. The list is compared once the server
+    /// has answered and handed to onSuccess; a failed request goes to onError.
     /// </summary>
-    public List<FileChange> CompareVersions(string gameId)
+    public void CompareVersions(string gameId, Action<List<FileChange>> onSuccess, Action<string> onError)
     {
         List<FileChange> changes = new List<FileChange>();
 
         GetServerVersion(gameId, (serverInfo) => 
         {
             serverVersionFiles = serverInfo.files;
-        }, (error) => {
-            Debug.LogError("获取服务器版本失败: " + error);
-        });
 
-        foreach (var serverFile in serverVersionFiles)
-        {
-            if (localVersionFiles.ContainsKey(serverFile.Key))
+            foreach (var serverFile in serverVersionFiles)
             {
-                if (localVersionFiles[serverFile.Key] != serverFile.Value)
+                if (localVersionFiles.ContainsKey(serverFile.Key))
+                {
+                    if (localVersionFiles[serverFile.Key] != serverFile.Value)
+                    {
+                        changes.Add(new FileChange
+                        {
+                            relativePath = serverFile.Key,
+                            serverMd5 = serverFile.Value,
+                            type = FileChange.ChangeType.Modify
+                        });
+                    }
+                }
+                else
                 {
                     changes.Add(new FileChange
                     {
                         relativePath = serverFile.Key,
                         serverMd5 = serverFile.Value,
-                        type = FileChange.ChangeType.Modify
+                        type = FileChange.ChangeType.Add
                     });
                 }
             }
-            else
-            {
-                changes.Add(new FileChange
-                {
-                    relativePath = serverFile.Key,
-                    serverMd5 = serverFile.Value,
-                    type = FileChange.ChangeType.Add
-                });
-            }
-        }
 
-        foreach (var localFile in localVersionFiles)
-        {
-            if (!serverVersionFiles.ContainsKey(localFile.Key))
+            foreach (var localFile in localVersionFiles)
             {
-                changes.Add(new FileChange
+                if (!serverVersionFiles.ContainsKey(localFile.Key))
                 {
-                    relativePath = localFile.Key,
-                    serverMd5 = null,
-                    type = FileChange.ChangeType.Delete
-                });
+                    changes.Add(new FileChange
+                    {
+                        relativePath = localFile.Key,
+                        serverMd5 = null,
+                        type = FileChange.ChangeType.Delete
+                    });
+                }
             }
-        }
 
-        return changes;
+            onSuccess?.Invoke(changes);
+        }, (error) => {
+            Debug.LogError("获取服务器版本失败: " + error);
+            onError?.Invoke(error);
+        });
     }
 
     /// <summary>
@@ -283,7 +285,7 @@ public class VersionManager : MonoBehaviour
             if (keyEnd < 0) break;
             string key = filesBody.Substring(keyStart + 1, keyEnd - keyStart - 1);
 
-            int valueStart = filesBody.IndexOf("\"", keyEnd + 3);
+            int valueStart = filesBody.IndexOf("\"", keyEnd + 2);
             if (valueStart < 0) break;
             int valueEnd = filesBody.IndexOf("\"", valueStart + 1);
             if (valueEnd < 0) break;
@@ -302,7 +304,7 @@ public class VersionManager : MonoBehaviour
 
         try
         {
-            int start = json.IndexOf("\"version\"") + 12;
+            int start = json.IndexOf("\"", json.IndexOf(':', json.IndexOf("\"version\""))) + 1;
             int end = json.IndexOf("\"", start);
             info.version = json.Substring(start, end - start);
         }
@@ -321,7 +323,7 @@ public class VersionManager : MonoBehaviour
             }
             else
             {
-                int start = descKey + 9;
+                int start = json.IndexOf("\"", json.IndexOf(':', descKey)) + 1;
                 int end = json.IndexOf("\"", start);
                 info.desc = json.Substring(start, end - start);
             }

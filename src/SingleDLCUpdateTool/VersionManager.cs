@@ -128,9 +128,9 @@ namespace SingleDLCUpdateTool
                 string content = File.ReadAllText(versionPath);
                 try
                 {
-                    // The offset of 12 assumes the exact layout "version": " (key, colon, one
-                    // space, opening quote) before the value.
-                    int versionStart = content.IndexOf("\"version\"") + 12;
+                    // The value starts after the first quote behind the key's colon, with or
+                    // without a space; a missing key throws and reads as "0.0.0".
+                    int versionStart = content.IndexOf("\"", content.IndexOf(':', content.IndexOf("\"version\""))) + 1;
                     int versionEnd = content.IndexOf("\"", versionStart);
                     return content.Substring(versionStart, versionEnd - versionStart);
                 }

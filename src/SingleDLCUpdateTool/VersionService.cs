@@ -148,8 +148,8 @@ namespace SingleDLCUpdateTool
         {
             try
             {
-                // Uses the same fixed 12-character offset after the key as the local file reader.
-                int start = json.IndexOf("\"version\"") + 12;
+                // Reads the value the same way as the local file reader: from the first quote after the colon.
+                int start = json.IndexOf("\"", json.IndexOf(':', json.IndexOf("\"version\""))) + 1;
                 int end = json.IndexOf("\"", start);
                 return json.Substring(start, end - start);
             }
