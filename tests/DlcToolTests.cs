@@ -168,6 +168,8 @@ public class DlcToolTests
         using (var dlc = new Dlc())
         {
             dlc.World.Publish(Module, "1.0.0", Dlc.Files("1.0.0"));
+            World.Compact(dlc.ModuleDir);
+            World.Compact(Path.Combine(dlc.World.ServerRoot, Module));
             File.WriteAllText(Path.Combine(dlc.ToolDir, "singledlc_target.json"),
                 "{\"programId\":\"" + Module + "\",\"versionMode\":\"" + mode + "\",\"dlcCode\":\"" + Module + "\"}");
             string output = dlc.Run();

@@ -126,6 +126,23 @@ public class GameManagerTests
     }
 
     [Fact]
+    public void Back_during_an_update_closes_the_detail_and_the_update_still_finishes()
+    {
+        using (var world = new World())
+        {
+            string path = Path.Combine(world.Dir, "DemoGame");
+            World.Install(path, "1.0.0", DemoFiles("1.0.0"));
+            world.Publish("DemoGame", "1.1.0", DemoFiles("1.1.0"), zip: false);
+            OpenDetail(world, Demo(world, "1.0.0"));
+            Assert.True(Host.Click("更新"));
+            Assert.True(Host.Click("返回"));
+            Assert.True(World.Run(() => ConfigManager.Instance.GetGame("DemoGame").localVersion == "1.1.0", 10));
+            Assert.Null(GameObject.Find("GameDetailPanel(Clone)"));
+            Assert.Equal("b 1.1.0", File.ReadAllText(Path.Combine(path, "b.txt")));
+        }
+    }
+
+    [Fact]
     public void Uninstall_deletes_the_folder_and_backup_and_back_closes_the_detail()
     {
         using (var world = new World())
@@ -178,6 +195,7 @@ public class GameManagerTests
     [Theory]
     [InlineData("{\"games\":[{\"id\":\"Other\",\"name\":\"Other\"}]}", "所有游戏已安装")]
     [InlineData("{\"games\":[]}", "服务器暂无可安装的游戏")]
+    [InlineData("<html>error</html>", "服务器暂无可安装的游戏")]
     [InlineData(null, "无法获取游戏列表，请检查服务器地址")]
     public void AddGame_says_why_nothing_is_offered(string gamesJson, string message)
     {

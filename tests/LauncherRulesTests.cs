@@ -87,7 +87,7 @@ public class LauncherRulesTests
     }
 
     [Fact]
-    public void A_failed_file_download_is_retried_three_times_then_given_up()
+    public void A_failed_or_altered_file_download_is_retried_three_times_then_given_up()
     {
         using (var world = new World())
         {
@@ -100,6 +100,13 @@ public class LauncherRulesTests
             Assert.True(World.HasLog("[重试 3/3] 下载失败: data/a.txt"));
             Assert.False(World.HasLog("[重试 4/3]"));
             Assert.Contains("\"errorReason\":\"文件下载失败: data/a.txt\"", world.Reports[0]);
+            Assert.StartsWith("{\"version\": \"1.2.0\"", File.ReadAllText(Path.Combine(world.GamePath, "version.json")));
+
+            World.Write(Path.Combine(world.ServerRoot, World.MainId, "files", "data", "a.txt"), "altered");
+            world.StartUpdate();
+            Assert.True(World.Run(() => world.Reports.Length == 2));
+            Assert.Contains("\"errorReason\":\"文件下载失败: data/a.txt\"", world.Reports[1]);
+            Assert.False(File.Exists(Path.Combine(world.GamePath, "data", "a.txt")));
             Assert.StartsWith("{\"version\": \"1.2.0\"", File.ReadAllText(Path.Combine(world.GamePath, "version.json")));
         }
     }

@@ -13,10 +13,13 @@ public class LauncherTests
         using (var world = new World())
         {
             world.InstallAll("1.2.0");
+            foreach (string dir in World.Modules.SelectMany(m => new[] { world.ModulePath(m), Path.Combine(world.ServerRoot, m) }).Append(world.GamePath))
+                World.Compact(dir);
             world.Start("Launcher");
             Assert.True(World.RunUntilQuit());
             Assert.Equal("已是最新,正在启动 " + World.MainId + "...", World.Text("VersionText"));
             Assert.True(World.Started(world.GamePath));
+            Assert.Empty(world.Reports);
         }
     }
 
@@ -120,6 +123,8 @@ public class LauncherTests
         {
             world.InstallAll("1.2.0");
             world.Publish("Hangar_UG", "1.0.1", new Dictionary<string, string> { ["m.txt"] = "hangar 1.0.1" });
+            World.Compact(world.ModulePath("Hangar_UG"));
+            World.Compact(Path.Combine(world.ServerRoot, "Hangar_UG"));
             world.Start("Launcher");
             Assert.True(World.Run(() => GameObject.Find("Panel") != null));
             Assert.True(World.RunUntilQuit());
@@ -127,6 +132,47 @@ public class LauncherTests
             string report = Assert.Single(world.Reports);
             Assert.Contains("\"updateType\":2", report);
             Assert.Contains("\"updateStatus\":1", report);
+            Assert.True(World.Started(world.GamePath));
+        }
+    }
+
+    [Fact]
+    public void A_retried_module_check_does_not_end_the_check_round_before_the_other_modules_answer()
+    {
+        using (var world = new World())
+        {
+            world.InstallAll("1.2.0");
+            string stunt = Path.Combine(world.ServerRoot, "SimpleStunt", "version.json");
+            string stuntJson = File.ReadAllText(stunt);
+            File.Delete(stunt);
+            world.Publish("Hangar_UG", "1.0.1", new Dictionary<string, string> { ["m.txt"] = "hangar 1.0.1" });
+            // Hangar_UG's version.json becomes a pipe: the server answers its check only once the test writes it.
+            string hangar = Path.Combine(world.ServerRoot, "Hangar_UG", "version.json");
+            string hangarJson = File.ReadAllText(hangar);
+            File.Delete(hangar);
+            System.Diagnostics.Process.Start("mkfifo", hangar).WaitForExit();
+            world.Start("Launcher");
+            Host.Frame();
+            GameObject row = GameObject.Find("ModuleList").transform.Cast<Transform>().Select(t => t.gameObject)
+                .First(r => World.Child(r, "NameText").GetComponent<Text>().text == "SimpleStunt");
+            Text status = World.Child(row, "StatusText").GetComponent<Text>();
+            Assert.True(World.Run(() => status.text == "无法连接服务器" && World.Text("VersionText") == ": 1.2.0"));
+
+            File.WriteAllText(stunt, stuntJson);
+            Button button = World.Child(row, "UpdateButton").GetComponent<Button>();
+            Assert.True(button.interactable);
+            button.onClick.Invoke();
+            Assert.True(World.Run(() => status.text == "已是最新"));
+            Assert.False(Host.Quit);
+
+            using (var pipe = new StreamWriter(hangar))
+            {
+                File.Delete(hangar);
+                File.WriteAllText(hangar, hangarJson);
+                pipe.Write(hangarJson);
+            }
+            Assert.True(World.RunUntilQuit());
+            Assert.Equal("hangar 1.0.1", File.ReadAllText(Path.Combine(world.ModulePath("Hangar_UG"), "m.txt")));
             Assert.True(World.Started(world.GamePath));
         }
     }
@@ -154,7 +200,7 @@ public class LauncherTests
     }
 
     [Fact]
-    public void A_missing_package_reports_the_download_failure_and_starts_nothing()
+    public void A_missing_or_truncated_package_reports_the_failure_and_starts_nothing()
     {
         using (var world = new World())
         {
@@ -168,6 +214,15 @@ public class LauncherTests
             Assert.Contains("\"errorReason\":\"全量包下载失败\"", report);
             Assert.False(Host.Quit);
             Assert.True(World.Interactable("UpdateButton"));
+            Assert.False(World.Started(world.GamePath, 200));
+
+            world.Publish(World.MainId, "1.2.0", World.Game("1.2.0"));
+            string zip = Path.Combine(world.ServerRoot, World.MainId, World.MainId + "_full.zip");
+            File.WriteAllBytes(zip, File.ReadAllBytes(zip).Take(100).ToArray());
+            world.StartUpdate();
+            Assert.True(World.Run(() => world.Reports.Length == 2));
+            Assert.Contains("\"failStage\":\"安装\",\"errorReason\":\"全量包解压失败\"", world.Reports[1]);
+            Assert.False(File.Exists(Path.Combine(world.LauncherDir, "TempUpdate", "full.zip")));
             Assert.False(World.Started(world.GamePath, 200));
         }
     }

@@ -103,6 +103,13 @@ public sealed class World : IDisposable
         File.WriteAllText(Path.Combine(path, "version.json"), VersionJson(version, files));
     }
 
+    /// <summary>Rewrites dir/version.json without the space after each colon, as common serializers write it.</summary>
+    public static void Compact(string dir)
+    {
+        string file = Path.Combine(dir, "version.json");
+        File.WriteAllText(file, File.ReadAllText(file).Replace(": ", ":"));
+    }
+
     public static void Write(string path, string text)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path));

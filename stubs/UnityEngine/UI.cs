@@ -25,7 +25,19 @@ namespace UnityEngine.UI
 
     public class Text : Graphic
     {
-        public string text = "";
+        private string content = "";
+
+        /// <summary>Setting the text of a destroyed Text throws, as the engine does.</summary>
+        public string text
+        {
+            get { return content; }
+            set
+            {
+                if (destroyed) throw new NullReferenceException("The object of type 'Text' has been destroyed");
+                content = value;
+            }
+        }
+
         public Font font;
         public int fontSize = 14;
         public TextAnchor alignment;
