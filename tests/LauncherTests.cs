@@ -126,8 +126,10 @@ public class LauncherTests
             World.Compact(world.ModulePath("Hangar_UG"));
             World.Compact(Path.Combine(world.ServerRoot, "Hangar_UG"));
             world.Start("Launcher");
-            Assert.True(World.Run(() => GameObject.Find("Panel") != null));
+            GameObject popup = null;
+            Assert.True(World.Run(() => (popup = GameObject.Find("Panel")) != null));
             Assert.True(World.RunUntilQuit());
+            Assert.Equal("1.0.0  →  1.0.1", World.Child(popup, "VersionText").GetComponent<Text>().text);
             Assert.Equal("hangar 1.0.1", File.ReadAllText(Path.Combine(world.ModulePath("Hangar_UG"), "m.txt")));
             string report = Assert.Single(world.Reports);
             Assert.Contains("\"updateType\":2", report);
