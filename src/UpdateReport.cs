@@ -75,7 +75,7 @@ public static class UpdateReport
     {
         current = new Session(versionBefore, versionAfter, updateType, region);
         Debug.Log($"[UpdateReport] 开始统计: deviceId={DeviceIdentifier.DeviceId} " +
-                  $"versionBefore={versionBefore} updateType={updateType}({(updateType == 1 ? "强制" : "可选")}) " +
+                  $"versionBefore={versionBefore} updateType={updateType}({(updateType == UpdateTypeForced ? "强制" : "可选")}) " +
                   $"region='{region}'");
         return current;
     }

@@ -49,7 +49,7 @@ public class UpdateReportPayload
         sb.AppendLine("  softwareName    = " + Show(softwareName));
         sb.AppendLine("  versionBefore   = " + Show(versionBefore));
         sb.AppendLine("  versionAfter    = " + Show(versionAfter));
-        sb.AppendLine("  updateType      = " + updateType + " (" + (updateType == 1 ? "强制" : updateType == 2 ? "可选" : "未知") + ")");
+        sb.AppendLine("  updateType      = " + updateType + " (" + (updateType == UpdateReport.UpdateTypeForced ? "强制" : updateType == UpdateReport.UpdateTypeOptional ? "可选" : "未知") + ")");
         sb.AppendLine("  updateStatus    = " + updateStatus + " (" + (updateStatus == UpdateReport.StatusSuccess ? "成功" : updateStatus == UpdateReport.StatusFailed ? "失败" : "未知") + ")");
         // Stage labels are only appended for the English keys; a Chinese value already sent by
         // ToStageValue gets no suffix.

@@ -199,8 +199,8 @@ public class UpdateUILauncher : MonoBehaviour
         SetButtonInteractable(launchButton, false);
 
         string localVer = GetInstalledVersion();
-        // Outcome 2 is used because the main program is unchanged.
-        reportSession = UpdateReport.Begin(localVer, serverVersion, 2, GetRegionForReport());
+        // The update is optional because the main program is unchanged.
+        reportSession = UpdateReport.Begin(localVer, serverVersion, UpdateReport.UpdateTypeOptional, GetRegionForReport());
 
         if (progressPopup != null)
         {
@@ -486,11 +486,11 @@ public class UpdateUILauncher : MonoBehaviour
         SetButtonInteractable(launchButton, false);
 
         string localVer = this.GetInstalledVersion();
-        // 1 means a major or minor change and 2 means a patch-level change, matching the code's
+        // A major or minor change is forced and a patch-level change is optional, as in the
         // modules-only case.
         int outcome = HasCoreDifference(localVer, serverVersion)
-            ? 1
-            : 2;
+            ? UpdateReport.UpdateTypeForced
+            : UpdateReport.UpdateTypeOptional;
         reportSession = UpdateReport.Begin(localVer, serverVersion, outcome, GetRegionForReport());
 
         if (progressPopup != null)
@@ -721,8 +721,8 @@ public class UpdateUILauncher : MonoBehaviour
     private bool HasCoreDifference(string local, string server)
     {
         // Only major and minor count as a core difference. "1.2.3" against "1.2.9" gives false,
-        // while "1.2.9" against "1.3.0" gives true. This decides the report outcome (1 or 2),
-        // whether "暂不更新" is offered, and whether a full update runs.
+        // while "1.2.9" against "1.3.0" gives true. This decides whether the report says forced or
+        // optional, whether "暂不更新" is offered, and whether a full update runs.
         int[] l = ParseVersionParts(local);
         int[] s = ParseVersionParts(server);
         return l[0] != s[0] || l[1] != s[1];

@@ -253,9 +253,11 @@ namespace SingleDLCUpdateTool
             status = "开始更新...";
 
             string localVersion = VersionManager.Instance.GetLocalVersion(game.path);
-            // Type 1 means the major or minor number differs and type 2 means only the third part
-            // differs. For example, 1.2.3 to 1.3.0 gives 1, and 1.2.3 to 1.2.9 gives 2.
-            int updateType = HasCoreDifference(localVersion, serverVersion) ? 1 : 2;
+            // Forced when the major or minor number differs and optional when only the third part
+            // differs. For example, 1.2.3 to 1.3.0 is forced, and 1.2.3 to 1.2.9 is optional.
+            int updateType = HasCoreDifference(localVersion, serverVersion)
+                ? UpdateReport.UpdateTypeForced
+                : UpdateReport.UpdateTypeOptional;
             reportSession = UpdateReport.Begin(
                 programName,
                 localVersion,
