@@ -572,14 +572,14 @@ public class UpdateManager : MonoBehaviour
         progress.currentFile = "获取版本信息";
         OnProgressChanged?.Invoke(progress);
         
-        string serverVersion = null;
+        string serverVersionJson = null;
         bool done = false;
         var requestSw = Stopwatch.StartNew();
         NetworkManager.Instance.Get(versionUrl, result =>
         {
             requestSw.Stop();
             UpdateReport.Current?.AddRequest(requestSw.ElapsedMilliseconds);
-            serverVersion = result;
+            serverVersionJson = result;
             done = true;
         }, error =>
         {
@@ -593,7 +593,7 @@ public class UpdateManager : MonoBehaviour
             yield return null;
         }
         
-        if (string.IsNullOrEmpty(serverVersion))
+        if (string.IsNullOrEmpty(serverVersionJson))
         {
             string versionError = "获取版本信息失败";
             UnityEngine.Debug.LogError("[IncrementalUpdate] " + versionError + ", URL: " + versionUrl);
@@ -605,7 +605,7 @@ public class UpdateManager : MonoBehaviour
             OnUpdateComplete?.Invoke(false, versionError);
             yield break;
         }
-        var serverFiles = ParseVersionJson(serverVersion);
+        var serverFiles = ParseVersionJson(serverVersionJson);
 
         // 找差异
         var localFiles = LoadLocalVersionFiles(gamePath);
@@ -716,7 +716,7 @@ public class UpdateManager : MonoBehaviour
                     {
                         progress.currentFile = change.relativePath;
                         progress.completedFiles = completed;
-                        progress.progress = totalChanges > 0 ? ((float)completed + fileProgress) / totalChanges : 1f;
+                        progress.progress = totalChanges > 0 ? (completed + fileProgress) / totalChanges : 1f;
                         OnProgressChanged?.Invoke(progress);
                     });
 
