@@ -1,7 +1,7 @@
 namespace SingleDLCUpdateTool
 {
     /// <summary>
-    /// step4 权限接口校验结果。
+    /// 权限接口校验结果。
     /// Unknown      — 未知；仅在请求进行中按"没有权限"处理（拦截）
     /// Eligible     — 接口已确定：有关联游戏权限
     /// Ineligible   — 接口已确定：没有关联游戏权限
