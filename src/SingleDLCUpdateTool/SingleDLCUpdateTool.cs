@@ -413,9 +413,8 @@ namespace SingleDLCUpdateTool
             {
                 if (dir.Name.EndsWith("_Data", StringComparison.OrdinalIgnoreCase))
                 {
-                    string dataName2 = dir.Name;
-                    string prefix2 = dataName2.Substring(0, dataName2.Length - "_Data".Length);
-                    string exePath = Path.Combine(dir.Parent.FullName, prefix2 + ".exe");
+                    string launcherPrefix = dir.Name.Substring(0, dir.Name.Length - "_Data".Length);
+                    string exePath = Path.Combine(dir.Parent.FullName, launcherPrefix + ".exe");
                     // The tool's own exe is skipped so that a layout where it sits beside a
                     // matching _Data folder never returns itself.
                     if (File.Exists(exePath) && !string.Equals(exePath, ownExe, StringComparison.OrdinalIgnoreCase))
@@ -514,19 +513,19 @@ namespace SingleDLCUpdateTool
             int y = (Screen.height - height) / 2;
 
             GUILayout.BeginArea(new Rect(x, y, width, height), GUI.skin.box);
-            GUILayout.Label("SingleDLCUpdateTool — " + (programName ?? programId ?? ""), new GUILayoutOption[0]);
-            GUILayout.Label(status, new GUILayoutOption[0]);
+            GUILayout.Label("SingleDLCUpdateTool — " + (programName ?? programId ?? ""));
+            GUILayout.Label(status);
 
             Rect r = GUILayoutUtility.GetRect(width - 20, 18);
             GUI.Box(r, "");
             // progress is clamped to 0..1 for the bar width only. The percentage label uses the
             // raw value.
             GUI.Box(new Rect(r.x, r.y, r.width * Mathf.Clamp01(progress), r.height), "");
-            GUILayout.Label(Mathf.RoundToInt(progress * 100) + "%", new GUILayoutOption[0]);
+            GUILayout.Label(Mathf.RoundToInt(progress * 100) + "%");
 
             if (finished)
             {
-                GUILayout.Label(exitCode == 0 ? "完成，即将退出" : "失败，即将退出", new GUILayoutOption[0]);
+                GUILayout.Label(exitCode == 0 ? "完成，即将退出" : "失败，即将退出");
             }
             GUILayout.EndArea();
         }

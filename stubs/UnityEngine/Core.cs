@@ -127,7 +127,6 @@ namespace UnityEngine
 
     public class GUIStyle { }
     public class GUISkin { public GUIStyle box = new GUIStyle(); }
-    public sealed class GUILayoutOption { }
 
     /// <summary>Immediate-mode GUI: the labels drawn in the last OnGUI are kept for the screen.</summary>
     public static class GUI
@@ -140,7 +139,7 @@ namespace UnityEngine
     {
         public static void BeginArea(Rect screenRect, GUIStyle style) { }
         public static void EndArea() { }
-        public static void Label(string text, params GUILayoutOption[] options) { Host.guiLabels.Add(text); }
+        public static void Label(string text) { Host.guiLabels.Add(text); }
     }
 
     public static class GUILayoutUtility
